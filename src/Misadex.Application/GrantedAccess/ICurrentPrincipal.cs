@@ -1,0 +1,9 @@
+using System.Security.Claims;
+
+namespace Misadex.Application.GrantedAccess;
+
+/// <summary>The principal currently acting.</summary>
+public interface ICurrentPrincipal
+{
+    public ClaimsPrincipal Principal { get; }
+}
