@@ -81,7 +81,7 @@ public sealed class SignInRecorder
             ? null
             : new SignIn(
                 new UserIdentity(identity),
-                Value(principal, _settings.NameClaim),
+                _settings.NameClaim is { } nameClaim ? Value(principal, nameClaim) : null,
                 _settings.UserNameClaims.Select(claim => Value(principal, claim)).FirstOrDefault(value => value is not null));
     }
 

@@ -1,6 +1,7 @@
 namespace Misadex.Application.People;
 
 using System.Collections.ObjectModel;
+using Misadex.Application.Security;
 
 /// <summary>
 /// The people known from the sign-in register, sorted by name.

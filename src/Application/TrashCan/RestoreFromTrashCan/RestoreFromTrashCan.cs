@@ -100,8 +100,8 @@ public sealed class RestoreFromTrashCan
         foreach (var document in contents.Documents)
         {
             var kind = IsUndeleted(document)
-                ? AuditChangeKind.Undeleted
-                : AuditChangeKind.Retired;
+                ? AuditChangeKind.Restored
+                : AuditChangeKind.Purged;
             await auditTrail.ChangedAsync(
                 Operation,
                 TrashCanSubjects.OfRecord(document.Record),

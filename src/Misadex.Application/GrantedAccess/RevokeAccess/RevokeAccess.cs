@@ -1,4 +1,5 @@
 using Misadex.Application.Audit;
+using Misadex.Application.People;
 using Misadex.Application.Results;
 using Misadex.Application.Security;
 

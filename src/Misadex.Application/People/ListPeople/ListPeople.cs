@@ -105,8 +105,8 @@ namespace Misadex.Application.People.ListPeople
                 showsAccess ? rights!.Areas : Array.Empty<AccessArea>(),
                 showsAccess,
                 rights?.IsAdministrator ?? false,
-                LastSeen: register is not null,
-                Deactivates: deactivations is not null));
+                KnowsLastSeen: register is not null,
+                KeepsDeactivations: deactivations is not null));
         }
     }
 }

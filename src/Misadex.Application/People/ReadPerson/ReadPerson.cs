@@ -57,7 +57,7 @@ namespace Misadex.Application.People.ReadPerson
         public async Task<Result<PersonOutput>> ExecuteAsync(UserIdentity person, CancellationToken cancellationToken = default)
         {
             ArgumentNullException.ThrowIfNull(person);
-            var subject = AuditSubject.Of(nameof(Person), person.Value);
+            var subject = AuditSubject.Of(PeopleSubject.PersonKind, person.Value);
 
             var rights = grantedAccess is not null && grants is not null
                 ? new GrantingRights(grantedAccess, currentUser)
@@ -109,21 +109,21 @@ namespace Misadex.Application.People.ReadPerson
                 known,
                 FirstSeen: registration?.FirstSeen,
                 LastSeen: registration?.LastSeen,
-                Deactivated: deactivationRecord,
-                AccessProfiles: editor
+                Deactivation: deactivationRecord,
+                Profiles: editor
                     ? new List<AccessProfile>(declared!.All.Where(profile => held.Contains(profile.Name) && rights!.Covers(profile.Name)))
                     : Array.Empty<AccessProfile>(),
                 UnknownProfiles: editor && rights!.IsAdministrator
                     ? new List<string>(held.Where(name => declared!.Find(name) is null).Order(StringComparer.Ordinal))
                     : Array.Empty<string>(),
                 Areas: editor ? rights!.Areas : Array.Empty<AccessArea>(),
-                AssignableProfiles: editor ? rights!.Grantable(settings.SupersMayGrantSuper) : Array.Empty<AccessProfile>(),
+                Grantable: editor ? rights!.Grantable(settings.SupersMayGrantSuper) : Array.Empty<AccessProfile>(),
                 ShowsAccess: editor,
-                MayGrantSuper: rights?.IsAdministrator ?? false,
-                MayDeactivate: deactivation is not null && deactivations is not null,
-                Registered: register is not null,
-                MayDelete: deactivation is not null && currentUser.HasPermission(deactivation.MayDeactivate),
-                IsSelf: person == currentUser.EffectiveIdentity);
+                IsAdministrator: rights?.IsAdministrator ?? false,
+                KeepsDeactivations: deactivation is not null && deactivations is not null,
+                KnowsSeen: register is not null,
+                MayDeactivate: deactivation is not null && currentUser.HasPermission(deactivation.MayDeactivate),
+                IsReader: person == currentUser.EffectiveIdentity);
 
             if (preferences is not null && preferencesStore is not null)
             {

@@ -40,7 +40,7 @@ public sealed class PurgeFromTrashCan(TrashCanRegistration registration,
         }
 
         // Read before the entry leaves; read afterwards it would be lost with the entry.
-        var contents = await store.ReadAsync(input.EntryId, cancellationToken: cancellationToken);
+        var contents = await store.ReadAsync(input.EntryId, cancellationToken);
         if (contents is null || !await store.PurgeAsync(input.EntryId, cancellationToken))
         {
             // Purged between the find and the purge: the entry the caller meant is the one gone.

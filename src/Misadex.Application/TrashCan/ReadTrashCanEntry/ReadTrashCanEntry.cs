@@ -19,7 +19,7 @@ public sealed class ReadTrashCanEntry(TrashCanRegistration registration,
         ArgumentNullException.ThrowIfNull(input);
         ArgumentException.ThrowIfNullOrWhiteSpace(input.EntryId);
 
-        var contents = await store.ReadAsync(input.EntryId, cancellationToken: cancellationToken);
+        var contents = await store.ReadAsync(input.EntryId, cancellationToken);
         if (contents is null)
         {
             return Result<TrashCanEntryView>.Failure(TrashCanFailures.EntryGoneError(input.EntryId));
