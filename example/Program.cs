@@ -141,7 +141,7 @@ var trashKept = await Run<IServiceProvider, TrashCanRetentionResult>(scoped => n
     scoped.GetRequiredService<IAuditTrail>(), scoped, scoped.GetRequiredService<ILogger<TrashCanRetentionRun>>(), later).RunAsync());
 Console.WriteLine($"Trash can retention, two months on: {trashKept.Purged} purged, {trashKept.Failed} failed");
 var auditKept = await new AuditRetentionRun(provider.GetRequiredService<IAuditRetention>(),
-    AuditRetentionPolicy.KeepFor(TimeSpan.FromDays(30)), later).RunAsync();
+    AuditRetentionPolicy.KeepFor(TimeSpan.FromDays(30)), later, provider.GetRequiredService<IAuditDetailsStore>()).RunAsync();
 Console.WriteLine($"Audit retention, two months on, keeping 30 days: {auditKept} records removed");
 
 // Typing.

@@ -123,17 +123,20 @@ public sealed class AuditTests
     }
 
     [Fact]
-    public async Task Retention_removes_the_records_older_than_its_horizon_and_none_without_one()
+    public async Task Retention_removes_the_records_older_than_its_horizon_with_their_details_and_none_without_one()
     {
         var host = new Composed().As("alice");
         await Moved(host, "old");
         host.Clock.Advance(TimeSpan.FromDays(31));
         await Moved(host, "new");
-        var retention = host.Get<IAuditRetention>();
+        var (oldId, newId) = (host.Trail[0].Id!.Value, host.Trail[1].Id!.Value);
+        var (retention, details) = (host.Get<IAuditRetention>(), host.Get<IAuditDetailsStore>());
 
-        Assert.Equal(0, await new AuditRetentionRun(retention, AuditRetentionPolicy.KeepIndefinitely, host.Clock).RunAsync());
-        Assert.Equal(1, await new AuditRetentionRun(retention, AuditRetentionPolicy.KeepFor(TimeSpan.FromDays(30)), host.Clock).RunAsync());
+        Assert.Equal(0, await new AuditRetentionRun(retention, AuditRetentionPolicy.KeepIndefinitely, host.Clock, details).RunAsync());
+        Assert.Equal(1, await new AuditRetentionRun(retention, AuditRetentionPolicy.KeepFor(TimeSpan.FromDays(30)), host.Clock, details).RunAsync());
         Assert.Equal("new", Assert.Single(host.Trail).Subject.Identifier);
+        Assert.Empty(await details.ReadAsync(oldId));
+        Assert.NotEmpty(await details.ReadAsync(newId));
     }
 
     [Fact]
