@@ -69,7 +69,8 @@ public static class ExampleHost
         services.AddMisadexDeactivation(Deactivate, NotPermitted);
         services.AddMisadexTrashCan(trash => trash
             .Rights(BrowseTrash, PurgeTrash, NotPermitted)
-            .Kind<Screen>("Screen", kind => kind.Rules<ScreenRules>().Secret("ApiKey", "Ports.Secret").KeptFor(TimeSpan.FromDays(30)))
+            .Kind<Screen>("Screen", kind => kind.Rules<ScreenRules>().Secret("apiKey", "ports.secret").Dropping("apiKey")
+                .KeptFor(TimeSpan.FromDays(30)))
             .Kind<ScreenLog>("ScreenLog", kind => kind.KeptNotRestorable("Screens.LogNotRestorable").KeptFor(TimeSpan.FromDays(7))));
         services.AddFailureText<Catalogue>();
         return services;
@@ -84,7 +85,7 @@ public static class ExampleHost
 /// <summary>The catalogue of failure texts, in Catalogue.resx.</summary>
 public sealed class Catalogue;
 
-/// <summary>A screen the product shows content on; its key is a secret.</summary>
+/// <summary>A screen the product shows content on; its key is a secret, and a restored one is given a new one.</summary>
 public sealed record Screen(string Name, string Location, string ApiKey, IReadOnlyList<ScreenPort> Ports);
 
 /// <summary>A connection of a screen, with its own secret.</summary>

@@ -128,7 +128,7 @@ Console.WriteLine($"Entry {lobbyEntry}: {string.Join(", ", entry.Value!.Contents
 var refused = await Run<RestoreFromTrashCan, Result<TrashCanReference>>(use => use.ExecuteAsync(new RestoreFromTrashCanInput(hallEntry)));
 Console.WriteLine($"The hall screen restored: {Said(refused.Error)}");
 var restored = await Run<RestoreFromTrashCan, Result<TrashCanReference>>(use => use.ExecuteAsync(new RestoreFromTrashCanInput(lobbyEntry)));
-Console.WriteLine($"The lobby screen restored: {Said(restored.Error)}; live again: {store.Find(lobbyScreen) is not null}");
+Console.WriteLine($"The lobby screen restored: {Said(restored.Error)}; live again, its key left off: {store.Find(lobbyScreen) is Screen { ApiKey: null }}");
 var purged = await Run<PurgeFromTrashCan, Result>(use => use.ExecuteAsync(new PurgeFromTrashCanInput(hallEntry)));
 Console.WriteLine($"The hall screen purged: {Said(purged.Error)}");
 

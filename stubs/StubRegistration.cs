@@ -10,7 +10,8 @@ namespace Misadex.Application.Stubs;
 
 public static class StubRegistration
 {
-    /// <summary>Each stand-in once, under every port it answers for.</summary>
+    /// <summary>Each stand-in once, under every port it answers for; the trash can's built only where it is used,
+    /// so a host without the trash can composes without it.</summary>
     public static IServiceCollection AddMisadexStubs(this IServiceCollection services)
     {
         services.AddSingleton<SignedInPrincipal>();
@@ -24,7 +25,7 @@ public static class StubRegistration
         services.AddSingleton<IDeactivationStore, InMemoryDeactivationStore>();
         services.AddSingleton<ISignInRegister, InMemorySignInRegister>();
         services.AddSingleton<IPersonPreferencesStore, InMemoryPersonPreferencesStore>();
-        services.AddSingleton<InMemoryTrashCanStore>();
+        services.AddSingleton(provider => new InMemoryTrashCanStore(provider.GetRequiredService<TrashCanRegistration>()));
         services.AddSingleton<ITrashCanStore>(provider => provider.GetRequiredService<InMemoryTrashCanStore>());
         services.AddSingleton<ITrashCanRetention>(provider => provider.GetRequiredService<InMemoryTrashCanStore>());
         return services;

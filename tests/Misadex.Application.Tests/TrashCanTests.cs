@@ -98,7 +98,7 @@ public sealed class TrashCanTests
         var document = Assert.Single(read.Value!.Contents.Documents);
         Assert.Null(document.Value);
         Assert.Equal(
-            [("Name", "Lobby", false), ("Location", "Ground floor", false), ("ApiKey", null, true), ("Ports[0].Kind", "hdmi", false), ("Ports[0].Secret", null, true)],
+            [("name", "Lobby", false), ("location", "Ground floor", false), ("apiKey", null, true), ("ports[0].kind", "hdmi", false), ("ports[0].secret", null, true)],
             document.Fields.Select(field => (field.Name, field.Value, field.Hidden)));
         Assert.Equal((0, true, false), (read.Value.Obstacles.Count, read.Value.MayRestore, read.Value.MayPurge));
     }
@@ -125,7 +125,9 @@ public sealed class TrashCanTests
         var restored = await Restore(host, (await Listed(host)).Value![0].Entry.Id);
 
         Assert.Equal(lobby, restored.Value);
-        Assert.Equal(Lobby, store.Find(lobby));
+        var back = Assert.IsType<Screen>(store.Find(lobby));
+        Assert.Equal(Lobby.Ports, back.Ports);
+        Assert.Equal(Lobby with { ApiKey = null!, Ports = back.Ports }, back);
         Assert.Null(store.Find(log));
         Assert.Empty((await Listed(host)).Value!);
         Assert.Equal([(AuditChangeKind.Restored, "lobby"), (AuditChangeKind.Purged, "log")],
