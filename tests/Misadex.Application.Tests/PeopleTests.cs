@@ -107,6 +107,7 @@ public sealed class PeopleTests
         Assert.Equal("ScreenEditor", Assert.Single(read.Value.Profiles).Name);
         Assert.Equal(3, read.Value.Grantable.Count);
         Assert.Equal(("ReadPerson", "Person"), (host.Trail[^1].Operation, host.Trail[^1].Subject.Kind));
+        Assert.True((await Read(host.As("bob", ExampleHost.ListPeople), Bob)).Value!.MayChangePreferences);
     }
 
     [Fact]

@@ -131,7 +131,7 @@ namespace Misadex.Application.People.ReadPerson
                 {
                     KeepsPreferences = true,
                     Preferences = await preferencesStore.ReadAsync(person, cancellationToken),
-                    MayChangePreferences = person != currentUser.EffectiveIdentity && currentUser.HasPermission(preferences.MayChangeOthers),
+                    MayChangePreferences = person == currentUser.EffectiveIdentity || currentUser.HasPermission(preferences.MayChangeOthers),
                 };
             }
 
