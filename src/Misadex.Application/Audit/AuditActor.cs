@@ -2,7 +2,7 @@ using Misadex.Application.Security;
 
 namespace Misadex.Application.Audit;
 
-/// <summary>The "who" on a <see cref="AuditEvent"/> — a person who could sign in, or a named process behind no one.</summary>
+/// <summary>The "who" on a <see cref="AuditRecord"/> — a person who could sign in, or a named process behind no one.</summary>
 public sealed record AuditActor
 {
 	private AuditActor(UserIdentity? actingIdentity, UserIdentity? effectiveIdentity, string? actingName, string? effectiveName, string? systemCaller)

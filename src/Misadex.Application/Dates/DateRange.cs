@@ -13,7 +13,7 @@ public readonly record struct DateRange : IEquatable<DateRange>
       if (first is null && last is null)
          throw new ArgumentException("A period has a first day, a last day or both.",
             nameof(first));
-      if (first is { } first_day && last is { } last_day && first_day > last_day)
+      if (first is { } firstDay && last is { } lastDay && firstDay > lastDay)
          throw new ArgumentException(
             $"A period's last day, {last}, is before its first, {first}.",
             nameof(last));

@@ -57,7 +57,7 @@ public static class LocalMoment
    {
       DateTimeKind.Utc => instant,
       DateTimeKind.Local => instant.ToUniversalTime(),
-      var kind => DateTime.SpecifyKind(instant, DateTimeKind.Utc),
+      _ => DateTime.SpecifyKind(instant, DateTimeKind.Utc),
    };
    /// <summary>
    /// The instant's offset from UTC in the building's time: the bare

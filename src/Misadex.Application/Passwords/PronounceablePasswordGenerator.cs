@@ -22,11 +22,11 @@ public sealed class PronounceablePasswordGenerator : IPasswordGenerator
         bool capitalize = true;
 
         // The first half of the password is letters, the second half digits.
-        int letterCount = length / 2;
+        int digitCount = length / 2;
 
         while (0 < length--)
         {
-            if (length < letterCount)
+            if (length < digitCount)
                 letters = false; // the second half is always digits
 
             if (letters)

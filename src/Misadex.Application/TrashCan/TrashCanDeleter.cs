@@ -22,12 +22,12 @@ internal sealed class TrashCanDeleter(
 
         // Every kind involved, the record's own and each one brought with it, has to be
         // registered in AddMisadexTrashCan.
-        foreach (var kinded in new[] { deletion.RecordType }
-            .Concat(deletion.WithRecords.Select(@with => @with.Item1)))
+        foreach (var recordType in new[] { deletion.RecordType }
+            .Concat(deletion.WithRecords.Select(named => named.RecordType)))
         {
-            if (registration.KindOf(kinded) is null)
+            if (registration.KindOf(recordType) is null)
             {
-                throw new InvalidOperationException("The trash can has no kind for " + kinded.Name
+                throw new InvalidOperationException("The trash can has no kind for " + recordType.Name
                     + ": register it in AddMisadexTrashCan before deleting one.");
             }
         }

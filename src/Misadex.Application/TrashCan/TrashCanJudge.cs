@@ -31,8 +31,7 @@ internal sealed class TrashCanJudge
     ///</summary>
     public async Task<bool> MaySeeAsync(TrashCanEntry entry, CancellationToken ct)
     {
-        var browseAll = _user.HasPermission(_registration.BrowseAll);
-        return browseAll || await MayRestoreAsync(entry, ct);
+        return _user.HasPermission(_registration.BrowseAll) || await MayRestoreAsync(entry, ct);
     }
 
     ///<summary>True when the entry may be restored — by the user who deleted it, or two tests
@@ -57,8 +56,8 @@ internal sealed class TrashCanJudge
         {
             return true;
         }
-        var others2 = KindRules.For(kind, _services);
-        return others2 is not null && await others2.MayRestoreOthersAsync(entry, _user, ct);
+        var rules = KindRules.For(kind, _services);
+        return rules is not null && await rules.MayRestoreOthersAsync(entry, _user, ct);
     }
 
     ///<summary>True when the entry's kind is registered and kept restorable.</summary>

@@ -3,7 +3,7 @@ namespace Misadex.Application.TrashCan;
 /// <summary>A part of the trash can to show: a kind, and/or what the record belonged to.</summary>
 public sealed record TrashCanQuery(string? Kind = null, TrashCanReference? BelongsTo = null);
 
-/// <summary>What <see cref="ITrashCan.RestoreAsync"/> made of a request.</summary>
+/// <summary>What <see cref="ITrashCanStore.RestoreAsync"/> made of a request.</summary>
 public sealed record TrashCanRestoreResult(TrashCanRestoreOutcome Outcome, TrashCanReference? Taken = null)
 {
     /// <summary>It is back, under the id it had when it was deleted.</summary>

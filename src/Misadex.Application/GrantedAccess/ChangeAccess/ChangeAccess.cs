@@ -10,7 +10,7 @@ namespace Misadex.Application.GrantedAccess.ChangeAccess;
 /// </summary>
 public sealed class ChangeAccess
 {
-    private readonly GrantedAccessRegistration module;
+    private readonly GrantedAccessRegistration registration;
     private readonly ICurrentUser currentUser;
     private readonly IGrantedAccessStore store;
     private readonly IAuditTrail auditTrail;
@@ -31,7 +31,7 @@ public sealed class ChangeAccess
         IEnumerable<IGrantedAccessUserKinds> userKinds,
         DeactivationSnapshot? deactivations = null)
     {
-        this.module = registration;
+        this.registration = registration;
         this.currentUser = currentUser;
         this.store = store;
         this.auditTrail = auditTrail;
@@ -48,7 +48,7 @@ public sealed class ChangeAccess
 
         var subject = AuditSubject.Of("GrantedAccess", input.Person.Value);
         var rules = new GrantingRules(
-            module, currentUser, store, userKinds, deactivations);
+            registration, currentUser, store, userKinds, deactivations);
 
         if (!rules.Rights.Any)
         {

@@ -81,7 +81,7 @@ namespace Misadex.Application.People.ReadPerson
             var deactivationRecord = deactivations is null
                 ? null
                 : await deactivations.ReadAsync(person, cancellationToken);
-            var registration = register is null
+            var registered = register is null
                 ? null
                 : await register.ReadAsync(person, cancellationToken);
             var known = await people.FindAsync(person, cancellationToken);
@@ -107,8 +107,8 @@ namespace Misadex.Application.People.ReadPerson
             var held = readGrant?.Profiles ?? new HashSet<string>();
             var output = new PersonOutput(
                 known,
-                FirstSeen: registration?.FirstSeen,
-                LastSeen: registration?.LastSeen,
+                FirstSeen: registered?.FirstSeen,
+                LastSeen: registered?.LastSeen,
                 Deactivation: deactivationRecord,
                 Profiles: editor
                     ? new List<AccessProfile>(declared!.All.Where(profile => held.Contains(profile.Name) && rights!.Covers(profile.Name)))
