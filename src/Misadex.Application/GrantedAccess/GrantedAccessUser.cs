@@ -8,11 +8,11 @@ namespace Misadex.Application.GrantedAccess;
 /// </summary>
 public sealed class GrantedAccessUser : ICurrentUser
 {
-    private ICurrentPrincipal _principal;
-    private GrantedAccessSnapshot _snapshot;
-    private DeclaredAccessProfiles _profiles;
-    private GrantedAccessUserSettings _settings;
-    private DeactivationSnapshot? _deactivations;
+    private readonly ICurrentPrincipal _principal;
+    private readonly GrantedAccessSnapshot _snapshot;
+    private readonly DeclaredAccessProfiles _profiles;
+    private readonly GrantedAccessUserSettings _settings;
+    private readonly DeactivationSnapshot? _deactivations;
     private readonly IReadOnlyList<ISignInPermissions> _signInPermissions;
 
     public GrantedAccessUser(

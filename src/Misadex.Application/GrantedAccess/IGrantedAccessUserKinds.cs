@@ -4,6 +4,5 @@ namespace Misadex.Application.GrantedAccess;
 
 public interface IGrantedAccessUserKinds
 {
-    public Task<IReadOnlySet<Permission>
-        > KindsOfAsync(UserIdentity person, CancellationToken ct = default);
+    public Task<IReadOnlySet<Permission>> KindsOfAsync(UserIdentity person, CancellationToken ct = default);
 }

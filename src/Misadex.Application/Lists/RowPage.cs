@@ -17,7 +17,7 @@ public sealed record RowPage<TItem>
         if (Total is < 0)
             throw new ArgumentOutOfRangeException(
                 nameof(Total), Total,
-                $"A list holds no fewer than no rows.");
+                "A list holds no fewer than no rows.");
 
         this.Total = Total;
     }

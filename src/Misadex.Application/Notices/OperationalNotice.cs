@@ -13,9 +13,9 @@ public sealed record OperationalNotice
         this.Priority = Priority;
 
         this.System = Present(System,
-            $"A notice names the system it concerns.");
+            "A notice names the system it concerns.");
         this.Message = Present(Message,
-            $"A notice says what happened.");
+            "A notice says what happened.");
     }
 
     /// <summary>
@@ -36,7 +36,7 @@ public sealed record OperationalNotice
     {
         get => field;
         init => field = Present(value,
-            $"A notice names the system it concerns.");
+            "A notice names the system it concerns.");
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed record OperationalNotice
     {
         get => field;
         init => field = Present(value,
-            $"A notice says what happened.");
+            "A notice says what happened.");
     }
 
     public void Deconstruct(out string System, out string Message,

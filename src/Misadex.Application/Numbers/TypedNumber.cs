@@ -209,7 +209,7 @@ public static class TypedNumber
             // The thousands mark, before every group of three digits but
             // the first.
             if (grouped && digit > 0 &&
-                (whole.Length - digit) % (int)ThousandsDecimals == 0)
+                (whole.Length - digit) % ThousandsDecimals == 0)
                 result.Append(thousands);
 
             result.Append(whole[digit]);
@@ -275,7 +275,7 @@ public static class TypedNumber
         string whole = written[..at];
         string digits = written[(at + 1)..];
 
-        return digits.Length == 3 && IsFirstGroup(whole) &&
+        return digits.Length == ThousandsDecimals && IsFirstGroup(whole) &&
             mark != ambiguousDecimalMark
             // A thousands mark.
             ? whole + digits
@@ -300,7 +300,7 @@ public static class TypedNumber
 
         return IsFirstGroup(groups[0]) &&
             groups.Skip(1).All(group =>
-                group.Length == (int)ThousandsDecimals &&
+                group.Length == ThousandsDecimals &&
                 group.All(char.IsAsciiDigit))
                 ? string.Concat(groups)
                 : null;
@@ -312,7 +312,7 @@ public static class TypedNumber
     /// </summary>
     private static bool IsFirstGroup(string group) =>
         // `100` is a group; `0100` is not.
-        group.Length is >= 1 and <= (int)ThousandsDecimals &&
+        group.Length is >= 1 and <= ThousandsDecimals &&
         group[0] != '0' &&
         group.All(char.IsAsciiDigit);
 

@@ -19,12 +19,10 @@ internal static class Administrators
         var administration = registration.Profiles.Administrator.Name;
 
         var deactivated = deactivations is null
-            ? (IReadOnlySet<UserIdentity>)new HashSet<UserIdentity>()
+            ? new HashSet<UserIdentity>()
             : await deactivations.ReadAsync(cancellationToken);
 
-        var grantList = await grants.ListAsync(cancellationToken);
-
-        return grantList.Any(other =>
+        return (await grants.ListAsync(cancellationToken)).Any(other =>
             other.Person != person
             && other.Profiles.Contains(administration)
             && !deactivated.Contains(other.Person));

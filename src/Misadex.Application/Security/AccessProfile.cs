@@ -34,8 +34,7 @@ public sealed class AccessProfile
     public IReadOnlySet<Permission> UserKinds { get; init
     {
         ArgumentNullException.ThrowIfNull(value);
-        var undeclared = value.Contains(null!);
-        if (undeclared)
+        if (value.Contains(null!))
         {
             throw new ArgumentException("The access profile '" + Name + "' names a user kind that is null.",
                 nameof(value));

@@ -11,11 +11,11 @@ public sealed class ChangeGrantedAccessSettings
 {
     private const string Operation = "ChangeGrantedAccessSettings";
 
-    private GrantedAccessRegistration registration = default!;
-    private ICurrentUser currentUser = default!;
-    private IGrantedAccessStore store = default!;
-    private IAuditTrail auditTrail = default!;
-    private TimeProvider time = default!;
+    private readonly GrantedAccessRegistration registration;
+    private readonly ICurrentUser currentUser;
+    private readonly IGrantedAccessStore store;
+    private readonly IAuditTrail auditTrail;
+    private readonly TimeProvider time;
 
     /// <summary>
     /// Create a new instance.

@@ -15,13 +15,13 @@ public sealed class GrantAccess
 {
     private const string Operation = "GrantAccess";
 
-    private GrantedAccessRegistration registration = default!;
-    private ICurrentUser currentUser = default!;
-    private IGrantedAccessStore store = default!;
-    private IAuditTrail auditTrail = default!;
-    private GrantedAccessSnapshot snapshot = default!;
-    private TimeProvider time = default!;
-    private IEnumerable<IGrantedAccessUserKinds> userKinds = default!;
+    private readonly GrantedAccessRegistration registration;
+    private readonly ICurrentUser currentUser;
+    private readonly IGrantedAccessStore store;
+    private readonly IAuditTrail auditTrail;
+    private readonly GrantedAccessSnapshot snapshot;
+    private readonly TimeProvider time;
+    private readonly IEnumerable<IGrantedAccessUserKinds> userKinds;
 
     /// <summary>
     /// Create a new instance.

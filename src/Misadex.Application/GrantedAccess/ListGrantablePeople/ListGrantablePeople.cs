@@ -12,11 +12,11 @@ public sealed class ListGrantablePeople
 {
     private const string Operation = "ListGrantablePeople";
 
-    private GrantedAccessRegistration registration = default!;
-    private ICurrentUser currentUser = default!;
-    private IKnownPeople people = default!;
-    private IAuditTrail auditTrail = default!;
-    private DeactivationSnapshot? deactivations;
+    private readonly GrantedAccessRegistration registration;
+    private readonly ICurrentUser currentUser;
+    private readonly IKnownPeople people;
+    private readonly IAuditTrail auditTrail;
+    private readonly DeactivationSnapshot? deactivations;
 
     /// <summary>
     /// Create a new instance.
@@ -64,7 +64,6 @@ public sealed class ListGrantablePeople
         }
 
         var deactivated = await this.deactivations.ReadAsync(cancellationToken);
-        IReadOnlyList<KnownPerson> office = [.. known.Where(person => !deactivated.Contains(person.Identity))];
-        return Result<IReadOnlyList<KnownPerson>>.Success(office);
+        return Result<IReadOnlyList<KnownPerson>>.Success([.. known.Where(person => !deactivated.Contains(person.Identity))]);
     }
 }

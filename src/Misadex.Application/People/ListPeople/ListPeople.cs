@@ -71,7 +71,7 @@ namespace Misadex.Application.People.ListPeople
                 ? (await grants!.ListAsync(cancellationToken)).ToDictionary(grant => grant.Person)
                 : new Dictionary<UserIdentity, AccessGrant>();
             var deactivated = deactivations is null
-                ? (IReadOnlySet<UserIdentity>)new HashSet<UserIdentity>()
+                ? new HashSet<UserIdentity>()
                 : await deactivations.ReadAsync(cancellationToken);
             var seen = register is null
                 ? new Dictionary<UserIdentity, DateTimeOffset>()

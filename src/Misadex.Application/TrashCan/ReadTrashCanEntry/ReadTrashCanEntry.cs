@@ -40,7 +40,7 @@ public sealed class ReadTrashCanEntry(TrashCanRegistration registration,
 
         var obstacles = mayRestore
             ? await judge.ObstaclesAsync(contents, cancellationToken)
-            : ([]);
+            : [];
         await auditTrail.PerformedAsync(Operation, subject, cancellationToken);
         return Result<TrashCanEntryView>.Success(new TrashCanEntryView(
             judge.AsSeen(contents),
