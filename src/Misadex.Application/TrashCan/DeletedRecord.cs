@@ -21,14 +21,14 @@ public sealed record DeletedRecord<TRecord>(
 /// What a kind's restore is allowed to depend on.
 ///
 /// FindObstaclesAsync's words are read through
-/// Misadex.Application.Failures.FailureTexts, under
+/// Misadex.Application.Failures.FailureText, under
 /// TrashCanMessages.RestoreBlocked: the row it names as changed since the
 /// delete is wanted there as {currentOne}, the restore's choice as
 /// {wantedOne}.
 /// </summary>
 /// <remarks>
 /// Which rules a kind uses is the registration's to say, not the kind's:
-/// AddTrashCanKind declares RulesType, the two use cases resolve the one
+/// TrashCanKindBuilder.Rules declares RulesType, the two use cases resolve the one
 /// their kind declared, and a product swapping in its own before the call
 /// changes both.
 /// </remarks>
