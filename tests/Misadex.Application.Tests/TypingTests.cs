@@ -75,6 +75,7 @@ public sealed class TypingTests
         Assert.Equal("%d", ShortDate.WithoutYear("yyyy d"));
         Assert.Equal("10.12", ShortDate.Shown(Today, Today, CultureInfo.GetCultureInfo("nb-NO")));
         Assert.Equal("12/10/2025", ShortDate.Shown(Today.AddYears(-1), Today, American));
+        Assert.Equal("1404/10/20", ShortDate.Shown(new(2026, 1, 10), Today, CultureInfo.GetCultureInfo("fa-IR")));
     }
 
     [Fact]

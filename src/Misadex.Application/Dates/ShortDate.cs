@@ -16,7 +16,9 @@ public static class ShortDate
    {
       ArgumentNullException.ThrowIfNull(culture);
       var format = culture.DateTimeFormat.ShortDatePattern;
-      return date.ToString(date.Year == today.Year ? WithoutYear(format) : format, culture);
+      var calendar = culture.DateTimeFormat.Calendar;
+      var sameYear = calendar.GetYear(date.ToDateTime(TimeOnly.MinValue)) == calendar.GetYear(today.ToDateTime(TimeOnly.MinValue));
+      return date.ToString(sameYear ? WithoutYear(format) : format, culture);
    }
    /// <summary>
    /// <paramref name="pattern"/> with its year and the separator beside it gone.

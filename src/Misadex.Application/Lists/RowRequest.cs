@@ -54,7 +54,7 @@ public sealed record RowRequest
     }
 
     /// <summary>The key the list is ordered by, or <see langword="null"/> for the operation's own order.</summary>
-    public string? SortKey { get; init; }
+    public string? SortKey { get; }
 
     /// <summary>The position of the first row of the window, counted from zero.</summary>
     public int Skip { get; }
